@@ -39,6 +39,7 @@ namespace Fenrotia
        
         public void StateHandlerRegister()
         {
+            StateCallback = new InposExt.EcrStateChangeCallback(StateHandler);
         }
 
         void StateHandler(int ecrState, int saleState)
