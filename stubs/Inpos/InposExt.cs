@@ -129,7 +129,7 @@ namespace Inpos
         public static InposExtError ActiveDevice(out string deviceName)
         {
             deviceName = connected ? "Stand-in register " + serialNo : "";
-            return connected ? InposExtError.Success : InposExtError.Comm;
+            return connected ? Ok() : InposExtError.Comm;
         }
 
         public static void SetEcrStateCallback(EcrStateChangeCallback callback)
@@ -401,11 +401,7 @@ namespace Inpos
         /// </summary>
         public static InposExtError XReport()
         {
-            if (!connected) return InposExtError.Comm;
-            if (OpenSale != null)
-                return Refuse(InposExtErrorDetail.SaleOpen);
-            Console.WriteLine("X RAPORU " + PeriodTotals());
-            return Ok();
+            return Report("X RAPORU");
         }
 
         /// <summary>
@@ -413,14 +409,25 @@ namespace Inpos
         /// </summary>
         public static InposExtError ZReport()
         {
-            if (!connected) return InposExtError.Comm;
-            if (OpenSale != null)
-                return Refuse(InposExtErrorDetail.SaleOpen);
-            Console.WriteLine("Z RAPORU " + PeriodTotals());
+            InposExtError result = Report("Z RAPORU");
+            if (result != InposExtError.Success)
+                return result;
             zNo++;
             lastReceiptNo = 0;
             current = null;
             lastZTime = Now();
+            return Ok();
+        }
+
+        /// <summary>
+        /// Refused while a sale is open.
+        /// </summary>
+        static InposExtError Report(string title)
+        {
+            if (!connected) return InposExtError.Comm;
+            if (OpenSale != null)
+                return Refuse(InposExtErrorDetail.SaleOpen);
+            Console.WriteLine(title + " " + PeriodTotals());
             return Ok();
         }
 
