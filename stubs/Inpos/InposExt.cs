@@ -300,14 +300,11 @@ namespace Inpos
         {
             if (!connected) return InposExtError.Comm;
             Receipt sale = OpenSale;
-            if (sale == null)
-                return Refuse(InposExtErrorDetail.NoSaleOpen);
-            if (sale.itemCount == 0)
-                return Refuse(InposExtErrorDetail.NoItems);
+            InposExtErrorDetail why = PaymentRefusal(sale, type);
+            if (why != InposExtErrorDetail.None)
+                return Refuse(why);
             if (amount == 0)
                 return Refuse(InposExtErrorDetail.InvalidAmount);
-            if (!Enum.IsDefined(typeof(PaymentType), type))
-                return Refuse(InposExtErrorDetail.InvalidPaymentType);
             if (type == PaymentType.YemekKart && (int)mealCardAcquirer <= 10000)
                 return Refuse(InposExtErrorDetail.InvalidAcquirer);
             ulong due = sale.total - sale.Paid;
@@ -322,6 +319,20 @@ namespace Inpos
                     Print(sale, "FIS");
             }
             return Ok();
+        }
+
+        /// <summary>
+        /// Why the open sale can't be paid by this type, or None: shared by payments and slips.
+        /// </summary>
+        static InposExtErrorDetail PaymentRefusal(Receipt sale, PaymentType type)
+        {
+            if (sale == null)
+                return InposExtErrorDetail.NoSaleOpen;
+            if (sale.itemCount == 0)
+                return InposExtErrorDetail.NoItems;
+            if (!Enum.IsDefined(typeof(PaymentType), type))
+                return InposExtErrorDetail.InvalidPaymentType;
+            return InposExtErrorDetail.None;
         }
 
         public static InposExtError EndSaleWithInvoice(ref InposInvoiceData invoiceData)
@@ -343,12 +354,9 @@ namespace Inpos
         {
             if (!connected) return InposExtError.Comm;
             Receipt sale = OpenSale;
-            if (sale == null)
-                return Refuse(InposExtErrorDetail.NoSaleOpen);
-            if (sale.itemCount == 0)
-                return Refuse(InposExtErrorDetail.NoItems);
-            if (!Enum.IsDefined(typeof(PaymentType), type))
-                return Refuse(InposExtErrorDetail.InvalidPaymentType);
+            InposExtErrorDetail why = PaymentRefusal(sale, type);
+            if (why != InposExtErrorDetail.None)
+                return Refuse(why);
             sale.payments.Add(new Payment { type = type, acquirer = type == PaymentType.BankaKart ? OwnBank : default(Acquirer), amount = sale.total - sale.Paid });
             Print(sale, "GIDER PUSULASI");
             return Ok();
