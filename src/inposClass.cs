@@ -413,7 +413,8 @@ namespace Fenrotia
 
         /// <summary>
         /// Each Comm failure adds one to the caller's shared errorCount and sets closing, so
-        /// retries stop once ten failures have been counted. isConnected is passed by value, so
+        /// retries stop once ten failures have been counted; any other error stops them at once.
+        /// isConnected is passed by value, so
         /// only the return value tells the caller whether Initialize succeeded. The closing flag it
         /// leaves behind also decides whether the next inposclose calls Close.
         /// </summary>
@@ -433,6 +434,8 @@ namespace Fenrotia
                         errorCount++;
                         closing = true;
                     }
+                    else
+                        break;
                 }
                 else
                 {
