@@ -634,7 +634,7 @@ namespace Fenrotia
             Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals1);
             if (Res == InposExtError.Comm)
             {
-                reconnect(IsPrinterOn, ref Res, ref errorCount);
+                IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
                 if (!IsPrinterOn)
                 {
                     logstring = logstring + "Hata: Fiş bilgisi sorgulanırken hata oluştu: " + Res.ToString() + "  Tekrar deneme sayısı: " + errorCount.ToString() + "  Bağlantıları kontrol ediniz";
@@ -651,7 +651,7 @@ namespace Fenrotia
                 Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", "")), Total, default(Acquirer));
                 if (Res == InposExtError.Comm)
                 {
-                    reconnect(IsPrinterOn, ref Res, ref errorCount);
+                    IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
                     if (!IsPrinterOn)
                     {
                         logstring = logstring + "Hata: Ödeme eklenirken hata oluştu: " + Res.ToString() + "Tekrar deneme sayısı: " + errorCount.ToString() + "Bağlantıları kontrol ediniz";
@@ -666,7 +666,7 @@ namespace Fenrotia
                 Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", "")));
                 if (Res == InposExtError.Comm)
                 {
-                    reconnect(IsPrinterOn, ref Res, ref errorCount);
+                    IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
                     if (!IsPrinterOn)
                     {
                         logstring = logstring + "Hata: Ödeme eklenirken hata oluştu: " + Res.ToString() + "Tekrar deneme sayısı: " + errorCount.ToString() + "Bağlantıları kontrol ediniz";
@@ -715,7 +715,7 @@ namespace Fenrotia
                 if (Res == InposExtError.Comm)
                 {
                     IsPrinterOn = false;
-                    reconnect(IsPrinterOn, ref Res, ref errorCount);
+                    IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
                     if (IsPrinterOn)
                     {
                         Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals);
@@ -723,6 +723,7 @@ namespace Fenrotia
                         while (Res == InposExtError.NotFound && errorCount < 10)
                         {
                             Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals);
+                            errorCount++;
                         }
                         // A receipt that is still not found after the retries is treated as
                         // success, so the totals comparison below still runs.
