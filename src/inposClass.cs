@@ -962,13 +962,13 @@ namespace Fenrotia
         }
 
         /// <summary>
-        /// Appends to one file per day, named after the current culture's short date and placed
-        /// next to the assembly.
+        /// Appends to one file per day, named after the current culture's short date (with any '/'
+        /// made a '.') and placed next to the assembly.
         /// </summary>
         void LoogKayit(String log)
         {
             string pat = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            File.AppendAllText(pat + "\\" + DateTime.Now.ToShortDateString() + "_InposLog.txt", DateTime.Now.ToShortDateString()+" "+DateTime.Now.ToShortTimeString() + ": " + log + Environment.NewLine);
+            File.AppendAllText(pat + "\\" + DateTime.Now.ToShortDateString().Replace("/", ".") + "_InposLog.txt", DateTime.Now.ToShortDateString()+" "+DateTime.Now.ToShortTimeString() + ": " + log + Environment.NewLine);
         }
 
         /// <summary>
