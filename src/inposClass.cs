@@ -343,12 +343,13 @@ namespace Fenrotia
                 // Taksimformu sales skip the sale limit check.
                 if (saleType== InposSaleType.Taksimformu)
                 {
-                    InposExt.AddSaleItem(timeout, ref LitemTemp, ref saleTotals);
+                    eObj = InposExt.AddSaleItem(timeout, ref LitemTemp, ref saleTotals);
                     IstekYapildi = true;
                 }
                 else
                 {
                     InposExt.SaleLimit(timeout, ref SaleLimit);
+                    InposExt.SaleState(timeout, out saleState, ref saleTotals, ref receipt);
                     // The line amount is price in hundredths times quantity in thousandths,
                     // divided by 1000. For example, 1250 * 1500 / 1000 = 1875, which is 18.75. The
                     // item is sent only if this amount plus the current total stays within the

@@ -99,7 +99,7 @@ namespace Fenrotia.Tests
             inposClass inpos = Connected();
             Assert.Contains("Satış limitini aştınız", inpos.AddSaleItem("Televizyon", "1", 1, 2000, "adet"));
             Assert.StartsWith("<ITEMOK>", inpos.AddSaleItem("Buzdolabı", "1", 1, 1000, "adet"));
-            Assert.StartsWith("Satış kalemleri eklenemedi. Hata: 3 (Responce)", inpos.AddSaleItem("Fırın", "1", 1, 1000, "adet"));
+            Assert.Contains("Satış limitini aştınız", inpos.AddSaleItem("Fırın", "1", 1, 1000, "adet"));
         }
 
         [Fact]
