@@ -305,10 +305,10 @@ namespace Fenrotia
                 // The price goes out in hundredths. For example, 12.5 becomes "12.50" and then
                 // 1250. Removing both ',' and '.' makes this work whichever decimal separator the
                 // culture uses, because "#0.00" has no group separator.
-                LitemTemp.unitPrice = Convert.ToUInt64(fiyat.ToString("#0.00").ToString().Replace(",", "").Replace(".", ""));
+                LitemTemp.unitPrice = Convert.ToUInt64(fiyat.ToString("#0.00").Replace(",", "").Replace(".", ""));
                 // The quantity goes out in thousandths. For example, 1.5 becomes "1.500" and then
                 // 1500.
-                LitemTemp.multiplier = Convert.ToUInt32(miktar.ToString("#0.000").ToString().Replace(",", "").Replace(".", ""));
+                LitemTemp.multiplier = Convert.ToUInt32(miktar.ToString("#0.000").Replace(",", "").Replace(".", ""));
                 LitemTemp.discountRate = 0;
                 LitemTemp.discountAmount = 0;
                 // A non-numeric department throws FormatException. The byte cast keeps only the
@@ -407,9 +407,7 @@ namespace Fenrotia
         /// </summary>
         public string TutarDoubletoUint64Tostring(double tutar)
         {
-            long dr = 0;
-            dr =(long) Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", ""));
-            return dr.ToString();
+            return Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")).ToString();
         }
 
         /// <summary>
@@ -649,7 +647,7 @@ namespace Fenrotia
                 // Enum.Parse is case-sensitive and throws ArgumentException for a name that is not
                 // in Acquirer. Pass "" for payments that are not meal card payments.
                 Acquirer Total = (Acquirer)Enum.Parse(typeof(Acquirer), yemekkarti);
-                Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", "")), Total, default(Acquirer));
+                Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")), Total, default(Acquirer));
                 if (Res == InposExtError.Comm)
                 {
                     IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
@@ -659,12 +657,12 @@ namespace Fenrotia
                         errorCount = 0;
                     }
                     else
-                        Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", "")), Total, default(Acquirer));
+                        Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")), Total, default(Acquirer));
                 }
             }
             else
             {
-                Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", "")));
+                Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")));
                 if (Res == InposExtError.Comm)
                 {
                     IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
@@ -674,7 +672,7 @@ namespace Fenrotia
                         errorCount = 0;
                     }
                     else
-                        Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").ToString().Replace(",", "").Replace(".", "")));
+                        Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")));
                 }
             }
 
@@ -979,9 +977,9 @@ namespace Fenrotia
         /// </summary>
         public bool VergiKontrol(String kno)
         {
-            if (kno.ToString().Length != 10)
+            if (kno.Length != 10)
                 return false;
-            if (!kno.ToArray().All(n => Char.IsNumber(n)))
+            if (!kno.All(n => Char.IsNumber(n)))
                 return false;
             int lastDigit = Convert.ToInt32(kno[9].ToString());
             int calculatedLastDigit = 0;
