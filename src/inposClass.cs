@@ -166,9 +166,7 @@ namespace Fenrotia
         /// </summary>
         public String ZReport()
         {
-            InposExtError Res = InposExtError.Excep;
-
-            Res = InposExt.ZReport();
+            InposExtError Res = InposExt.ZReport();
             if (Res != InposExtError.Success)
                 return "Z raporu komutu gönderme başarısız. Hata: " + (int)Res + " (" + Res + ")\n" + ErrorDetailString();
             return "";
@@ -176,9 +174,7 @@ namespace Fenrotia
 
         public String XReport()
         {
-            InposExtError Res = InposExtError.Excep;
-
-            Res = InposExt.XReport();
+            InposExtError Res = InposExt.XReport();
             if (Res != InposExtError.Success)
                 return "X raporu komutu gönderme başarısız. Hata: " + (int)Res + " (" + Res + ")\n" + ErrorDetailString();
             return "";
@@ -289,8 +285,7 @@ namespace Fenrotia
                     reconnect(isConnected, ref eObj, ref errorCount);
             }
 
-            InposEcrSaleTotals saleTotals;
-            saleTotals = new InposEcrSaleTotals();
+            InposEcrSaleTotals saleTotals = new InposEcrSaleTotals();
 
             eObj = internalCheckSaleStatus(eObj, ref saleState, ref errorCount);
             int okcurunsayisi = 0;
@@ -299,8 +294,7 @@ namespace Fenrotia
             if (saleItems.count == 0)
             {
                 ulong SaleLimit = 0;
-                InposEcrSaleItem LitemTemp;
-                LitemTemp = new InposEcrSaleItem();
+                InposEcrSaleItem LitemTemp = new InposEcrSaleItem();
                 LitemTemp.name = urun;
                 // The price goes out in hundredths. For example, 12.5 becomes "12.50" and then
                 // 1250. Removing both ',' and '.' makes this work whichever decimal separator the
@@ -483,8 +477,7 @@ namespace Fenrotia
         InposExtError internalCheckSaleStatus(InposExtError errorSale, ref InposEcrSaleState saleState, ref int errorCount)
         {
             bool isConnected = false;
-            InposEcrSaleTotals saleTotals;
-            saleTotals = new InposEcrSaleTotals();
+            InposEcrSaleTotals saleTotals = new InposEcrSaleTotals();
 
             errorSale = InposExt.SaleState(timeout, out saleState, ref saleTotals, ref receipt);
             if (errorSale == InposExtError.Success)
@@ -517,11 +510,9 @@ namespace Fenrotia
         public bool Satisdurumu()
         {
             InposEcrSaleState saleState;
-            InposExtError Res;
-            InposEcrSaleTotals saleTotals;
-            saleTotals = new InposEcrSaleTotals();
+            InposEcrSaleTotals saleTotals = new InposEcrSaleTotals();
 
-            Res = InposExt.SaleState(timeout, out saleState, ref saleTotals, ref receipt);
+            InposExtError Res = InposExt.SaleState(timeout, out saleState, ref saleTotals, ref receipt);
             if (Res == InposExtError.Success)
             {
                 fisno = receipt.receiptNo;
@@ -538,8 +529,7 @@ namespace Fenrotia
         {
             InposEcrState ecrState;
             InposEcrSaleState saleState;
-            InposExtError Res;
-            Res = InposExt.EcrSaleState(timeout, out ecrState, out saleState);
+            InposExtError Res = InposExt.EcrSaleState(timeout, out ecrState, out saleState);
             if (Res == InposExtError.Success)
                 return "ok:-" + (int)ecrState + "-" + ecrState + "-" + saleState;
             return "Hata:-" + (int)Res + "-" + Res + "-" + this.ErrorDetailString();
@@ -611,8 +601,7 @@ namespace Fenrotia
             InposExtError Res = InposExtError.Success;
             InposEcrSaleState saleState = InposEcrSaleState.NoSaleInProgress;
             InposEcrState ecrState = InposEcrState.Null;
-            InposEcrSaleTotalsExt saleTotals1;
-            saleTotals1 = new InposEcrSaleTotalsExt();
+            InposEcrSaleTotalsExt saleTotals1 = new InposEcrSaleTotalsExt();
 
             Res = internalCheckEcrStatus(Res, ref ecrState, ref errorCount);
             if (Res == InposExtError.Comm)
@@ -695,8 +684,7 @@ namespace Fenrotia
             if (Res == InposExtError.Success)
             {
                 errorCount = 0;
-                InposEcrSaleTotalsExt saleTotals;
-                saleTotals = new InposEcrSaleTotalsExt();
+                InposEcrSaleTotalsExt saleTotals = new InposEcrSaleTotalsExt();
                 Res = internalCheckSaleStatus(Res, ref saleState, ref errorCount);
                 errorCount = 0;
                 // Polls once a second for as long as the payment is still in progress.
@@ -825,10 +813,8 @@ namespace Fenrotia
             // Non-numeric or negative receipt and Z numbers throw FormatException or
             // OverflowException.
             InposSaleReceipt receipt = new InposSaleReceipt(Convert.ToUInt32(fisNo), Convert.ToUInt32(ZNo), 0, 0);
-            InposExtError Res = InposExtError.Success;
-            InposEcrSaleTotalsExt saleTotals;
-            saleTotals = new InposEcrSaleTotalsExt();
-            Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals);
+            InposEcrSaleTotalsExt saleTotals = new InposEcrSaleTotalsExt();
+            InposExtError Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals);
             if (Res == InposExtError.Success)
             {
                 fisbilgisiokctan = DumpReceipt(saleTotals);
@@ -842,9 +828,7 @@ namespace Fenrotia
 
         string DumpReceipt(InposEcrSaleTotalsExt totals)
         {
-            string Response = "";
-
-            Response = "<KALEM>" + totals.itemCount + "<KALEM>" + "<TOPLAM>" + totals.totalAmount + "<TOPLAM>" + "<KDV>" + totals.totalVat + "<KDV>" + "<NAKIT>" + totals.cashPaymentAmount + "<NAKIT>" + "<BANKACOUNT>" + totals.creditCardPayment.totalCount + "<BANKACOUNT>"
+            string Response = "<KALEM>" + totals.itemCount + "<KALEM>" + "<TOPLAM>" + totals.totalAmount + "<TOPLAM>" + "<KDV>" + totals.totalVat + "<KDV>" + "<NAKIT>" + totals.cashPaymentAmount + "<NAKIT>" + "<BANKACOUNT>" + totals.creditCardPayment.totalCount + "<BANKACOUNT>"
               + "<BANKATOPLAM>" + totals.creditCardPayment.totalAmount + "<BANKATOPLAM>";
 
             if (totals.creditCardPayment.totalCount != 0)
@@ -895,12 +879,8 @@ namespace Fenrotia
 
         string DumpReceipt(InposEcrSaleTotals totals)
         {
-            string Response = "";
-
-            Response = "<KALEM>" + totals.itemCount + "<KALEM>" + "<TOPLAM>" + totals.totalAmount + "<TOPLAM>" + "<KDV>" + totals.totalVat + "<KDV>" + "<NAKIT>" + totals.cashPaymentAmount + "<NAKIT>"
+            return "<KALEM>" + totals.itemCount + "<KALEM>" + "<TOPLAM>" + totals.totalAmount + "<TOPLAM>" + "<KDV>" + totals.totalVat + "<KDV>" + "<NAKIT>" + totals.cashPaymentAmount + "<NAKIT>"
               + "<BANKATOPLAM>" + totals.creditCardPaymentAmount + "<BANKATOPLAM>";
-
-            return Response;
         }        
 
         /// <summary>
