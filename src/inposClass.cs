@@ -294,50 +294,50 @@ namespace Fenrotia
             if (saleItems.count == 0)
             {
                 ulong SaleLimit = 0;
-                InposEcrSaleItem LitemTemp = new InposEcrSaleItem();
-                LitemTemp.name = urun;
+                InposEcrSaleItem saleItem = new InposEcrSaleItem();
+                saleItem.name = urun;
                 // The price goes out in hundredths. For example, 12.5 becomes "12.50" and then
                 // 1250. Removing both ',' and '.' makes this work whichever decimal separator the
                 // culture uses, because "#0.00" has no group separator.
-                LitemTemp.unitPrice = Convert.ToUInt64(fiyat.ToString("#0.00").Replace(",", "").Replace(".", ""));
+                saleItem.unitPrice = Convert.ToUInt64(fiyat.ToString("#0.00").Replace(",", "").Replace(".", ""));
                 // The quantity goes out in thousandths. For example, 1.5 becomes "1.500" and then
                 // 1500.
-                LitemTemp.multiplier = Convert.ToUInt32(miktar.ToString("#0.000").Replace(",", "").Replace(".", ""));
-                LitemTemp.discountRate = 0;
-                LitemTemp.discountAmount = 0;
+                saleItem.multiplier = Convert.ToUInt32(miktar.ToString("#0.000").Replace(",", "").Replace(".", ""));
+                saleItem.discountRate = 0;
+                saleItem.discountAmount = 0;
                 // A non-numeric department throws FormatException. The byte cast keeps only the
                 // low 8 bits, so 256 becomes 0.
-                LitemTemp.section = (byte)Convert.ToInt32(departman);
+                saleItem.section = (byte)Convert.ToInt32(departman);
                 if (birim.ToLower().Equals("adet"))
-                    LitemTemp.unit = Unit.Piece;
+                    saleItem.unit = Unit.Piece;
                 if (birim.ToLower().Equals("gram"))
-                    LitemTemp.unit = Unit.Gram;
+                    saleItem.unit = Unit.Gram;
 
                 if (birim.ToLower().Equals("kilogram"))
-                    LitemTemp.unit = Unit.Kilogram;
+                    saleItem.unit = Unit.Kilogram;
 
                 if (birim.ToLower().Equals("ton"))
-                    LitemTemp.unit = Unit.Ton;
+                    saleItem.unit = Unit.Ton;
 
                 if (birim.ToLower().Equals("mililitre"))
-                    LitemTemp.unit = Unit.Millilitre;
+                    saleItem.unit = Unit.Millilitre;
 
                 if (birim.ToLower().Equals("litre"))
-                    LitemTemp.unit = Unit.Litre;
+                    saleItem.unit = Unit.Litre;
 
                 if (birim.ToLower().Equals("metre"))
-                    LitemTemp.unit = Unit.Metre;
+                    saleItem.unit = Unit.Metre;
 
                 if (birim.ToLower().Equals("kilometre"))
-                    LitemTemp.unit = Unit.Kilometre;
+                    saleItem.unit = Unit.Kilometre;
 
                 if (birim.ToLower().Equals("porsiyon"))
-                    LitemTemp.unit = Unit.Portion;
+                    saleItem.unit = Unit.Portion;
 
                 // Taksimformu sales skip the sale limit check.
                 if (saleType== InposSaleType.Taksimformu)
                 {
-                    eObj = InposExt.AddSaleItem(timeout, ref LitemTemp, ref saleTotals);
+                    eObj = InposExt.AddSaleItem(timeout, ref saleItem, ref saleTotals);
                     IstekYapildi = true;
                 }
                 else
@@ -348,9 +348,9 @@ namespace Fenrotia
                     // divided by 1000. For example, 1250 * 1500 / 1000 = 1875, which is 18.75. The
                     // item is sent only if this amount plus the current total stays within the
                     // device sale limit.
-                    if (!((LitemTemp.unitPrice * LitemTemp.multiplier / 1000 + saleTotals.totalAmount) > SaleLimit))
+                    if (!((saleItem.unitPrice * saleItem.multiplier / 1000 + saleTotals.totalAmount) > SaleLimit))
                     {                    
-                            eObj = InposExt.AddSaleItem(timeout, ref LitemTemp, ref saleTotals);
+                            eObj = InposExt.AddSaleItem(timeout, ref saleItem, ref saleTotals);
                             IstekYapildi = true;
                             urunsayisi++;
                     }
@@ -601,7 +601,7 @@ namespace Fenrotia
             InposExtError Res = InposExtError.Success;
             InposEcrSaleState saleState = InposEcrSaleState.NoSaleInProgress;
             InposEcrState ecrState = InposEcrState.Null;
-            InposEcrSaleTotalsExt saleTotals1 = new InposEcrSaleTotalsExt();
+            InposEcrSaleTotalsExt saleTotalsBeforePayment = new InposEcrSaleTotalsExt();
 
             Res = internalCheckEcrStatus(Res, ref ecrState, ref errorCount);
             if (Res == InposExtError.Comm)
@@ -619,7 +619,7 @@ namespace Fenrotia
             // totals read after the payment. It uses fisno and zno from the last successful sale
             // status read.
             InposSaleReceipt receipt = new InposSaleReceipt(this.fisno, this.zno, 0, 0); //Fiş no ve Z bilgileri ekran bilgilerinden alınmalı
-            Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals1);
+            Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotalsBeforePayment);
             if (Res == InposExtError.Comm)
             {
                 IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
@@ -629,14 +629,14 @@ namespace Fenrotia
                     errorCount = 0;
                 }
                 else
-                    Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotals1);
+                    Res = InposExt.ReceiptData(timeout, ref receipt, ref saleTotalsBeforePayment);
             }
             if (!yemekkarti.Equals(""))
             {
                 // Enum.Parse is case-sensitive and throws ArgumentException for a name that is not
                 // in Acquirer. Pass "" for payments that are not meal card payments.
-                Acquirer Total = (Acquirer)Enum.Parse(typeof(Acquirer), yemekkarti);
-                Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")), Total, default(Acquirer));
+                Acquirer mealCardAcquirer = (Acquirer)Enum.Parse(typeof(Acquirer), yemekkarti);
+                Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")), mealCardAcquirer, default(Acquirer));
                 if (Res == InposExtError.Comm)
                 {
                     IsPrinterOn = reconnect(IsPrinterOn, ref Res, ref errorCount);
@@ -646,7 +646,7 @@ namespace Fenrotia
                         errorCount = 0;
                     }
                     else
-                        Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")), Total, default(Acquirer));
+                        Res = InposExt.AddPayment((PaymentType)odemetip, Convert.ToUInt64(tutar.ToString("#0.00").Replace(",", "").Replace(".", "")), mealCardAcquirer, default(Acquirer));
                 }
             }
             else
@@ -730,7 +730,7 @@ namespace Fenrotia
                 {
                     // If the totals read before the payment equal the totals read after it, the
                     // payment is taken not to have reached the receipt.
-                    if (saleTotals1 == saleTotals)
+                    if (saleTotalsBeforePayment == saleTotals)
                     {
                         logstring += "Hata: Ödeme alınamadı. ";
                         logstring += DumpReceipt(saleTotals);
