@@ -803,7 +803,7 @@ namespace Fenrotia
             {
                 logstring += "Hata: Ödeme bilgisi gönderme başarısız. Hata: " + (int)Res + " (" + Res + ")\n" + this.ErrorDetailString();
             }
-            LoogKayit(logstring);
+            LogKayit(logstring);
             return logstring;
         }
 
@@ -944,7 +944,7 @@ namespace Fenrotia
         /// Appends to one file per day, named after the current culture's short date (with any '/'
         /// made a '.') and placed next to the assembly.
         /// </summary>
-        void LoogKayit(String log)
+        void LogKayit(String log)
         {
             string pat = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             File.AppendAllText(pat + "\\" + DateTime.Now.ToShortDateString().Replace("/", ".") + "_InposLog.txt", DateTime.Now.ToShortDateString()+" "+DateTime.Now.ToShortTimeString() + ": " + log + Environment.NewLine);
