@@ -441,7 +441,7 @@ namespace Fenrotia
 
         /// <summary>
         /// The errorEcr argument is always overwritten. On a Comm error with fewer than ten counted
-        /// failures, the loop runs once: it reconnects and returns without re-reading ecrState.
+        /// failures, it reconnects and returns without re-reading ecrState.
         /// </summary>
         InposExtError internalCheckEcrStatus(InposExtError errorEcr, ref InposEcrState ecrState, ref int errorCount)
         {
@@ -452,7 +452,7 @@ namespace Fenrotia
                 isConnected = true;
                 return errorEcr;
             }
-            while (errorEcr == InposExtError.Comm && errorCount < 10)
+            if (errorEcr == InposExtError.Comm && errorCount < 10)
             {
                 isConnected = reconnect(isConnected, ref errorEcr, ref errorCount);
                 return errorEcr;
@@ -487,7 +487,7 @@ namespace Fenrotia
                 zno = receipt.zNo;
                 return errorSale;
             }
-            while (errorSale == InposExtError.Comm && errorCount < 10)
+            if (errorSale == InposExtError.Comm && errorCount < 10)
             {
                 isConnected = reconnect(isConnected, ref errorSale, ref errorCount);
                 return errorSale;
