@@ -413,12 +413,10 @@ namespace Fenrotia
         /// </summary>
         bool reconnect(bool isConnected, ref InposExtError error, ref int errorCount)
         {
-            String EcrSerialNo_ = EcrSerialNo;
-
             closing = false;
             while (!closing || errorCount < 10)
             {
-                error = InposExt.Initialize(uygulamaNo, EcrSerialNo_.ToUpper(), ListenIP.Replace(" ", ""), ListenPort, 700);
+                error = InposExt.Initialize(uygulamaNo, EcrSerialNo.ToUpper(), ListenIP.Replace(" ", ""), ListenPort, 700);
                 if (error != InposExtError.Success)
                 {
                     isConnected = false;
@@ -900,7 +898,7 @@ namespace Fenrotia
         public String GiderPusulasiSonlandir(int odemetip)
         {
             string IadeErrData = "";
-            InposEcrState ecrState = new InposEcrState();
+            InposEcrState ecrState = InposEcrState.Null;
             InposExtError Res = InposExtError.Success;
 
             int err_count = 0;
